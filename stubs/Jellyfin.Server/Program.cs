@@ -25,7 +25,6 @@ var paths = StandIn.For<IApplicationPaths>((name, _) => name switch
 {
     "get_DataPath" => dataPath,
     "get_PluginsPath" => Path.Combine(dataPath, "plugins"),
-    "get_PluginConfigurationsPath" => Path.Combine(dataPath, "plugins", "configurations"),
     _ => StandIn.Unsupported(name),
 });
 
