@@ -8,12 +8,12 @@ public class NoticeDraft
     /// <summary>
     /// Gets or sets the title.
     /// </summary>
-    public string Title { get; set; } = null!;
+    public string? Title { get; set; }
 
     /// <summary>
     /// Gets or sets the body.
     /// </summary>
-    public string Body { get; set; } = null!;
+    public string? Body { get; set; }
 
     /// <summary>
     /// Gets or sets a value indicating whether the notice is shown to targeted users.
@@ -34,5 +34,5 @@ public class NoticeDraft
     /// <summary>
     /// Gets or sets who the notice is shown to.
     /// </summary>
-    public NoticeTarget Target { get; set; } = null!;
+    public NoticeTarget? Target { get; set; }
 }

@@ -71,6 +71,10 @@ public class JobTests
         var bad = await admin.Post("/Herald/Notices", Draft(new string('x', 201)));
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
         Assert.Contains("Title is too long.", await bad.Content.ReadAsStringAsync(), StringComparison.Ordinal);
+        var untitled = await admin.Post("/Herald/Notices", new { Body = "Body" });
+        Assert.Contains("Title is required.", await untitled.Content.ReadAsStringAsync(), StringComparison.Ordinal);
+        var titleOnly = await (await admin.Post("/Herald/Notices", new { Title = "Short" })).Read<Notice>();
+        Assert.Equal(("", true), (titleOnly!.Body, titleOnly.Target.AllUsers));
 
         var viewer = host.As("alice");
         Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/Herald/Notices")).StatusCode);
