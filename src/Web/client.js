@@ -17,11 +17,15 @@
     }
 
     // Fetches the pending notices again, unless a fetch is under way or the same user is still
-    // answering a pop-up.
+    // answering a pop-up. Once nobody is signed in, a pop-up still open is closed.
     function refresh() {
         var api = window.ApiClient;
         var currentUserId = api && api.getCurrentUserId();
         if (!currentUserId || loading || (popup && currentUserId === userId)) {
+            if (!currentUserId) {
+                closePopup();
+            }
+
             return;
         }
 
@@ -100,7 +104,7 @@
         });
     }
 
-    // Looks again when the user signs in, signs in as someone else, or comes back to the app.
+    // Looks again when the user signs in or out, signs in as someone else, or comes back to the app.
     setInterval(function () {
         var api = window.ApiClient;
         if (api && api.getCurrentUserId() !== userId) {
