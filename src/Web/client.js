@@ -21,11 +21,12 @@
     function refresh() {
         var api = window.ApiClient;
         var currentUserId = api && api.getCurrentUserId();
-        if (!currentUserId || loading || (popup && currentUserId === userId)) {
-            if (!currentUserId) {
-                closePopup();
-            }
+        if (!currentUserId) {
+            closePopup();
+            return;
+        }
 
+        if (loading || (popup && currentUserId === userId)) {
             return;
         }
 
