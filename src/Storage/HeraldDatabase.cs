@@ -21,39 +21,39 @@ internal static class Db
     /// Ids are stored as 32 hex digits without hyphens; lookups compare text, so every stored id
     /// must use this form.
     /// </summary>
-    public static string Id(System.Guid value)
+    public static string Id(Guid value)
     {
         return value.ToString("N", CultureInfo.InvariantCulture);
     }
 
-    public static System.Guid Id(string value)
+    public static Guid Id(string value)
     {
         // Throws FormatException on any other form, including the hyphenated one.
-        return System.Guid.ParseExact(value, "N");
+        return Guid.ParseExact(value, "N");
     }
 
-    public static string Time(System.DateTime value)
+    public static string Time(DateTime value)
     {
         // An Unspecified-kind value is treated as local before conversion. UTC round-trip text is
         // fixed width and ends in Z, so text order matches time order.
         return value.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
     }
 
-    public static System.DateTime Time(string value)
+    public static DateTime Time(string value)
     {
         // RoundtripKind keeps the Z as Utc kind; ToUniversalTime then only changes values written
         // with an offset.
-        return System.DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToUniversalTime();
+        return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToUniversalTime();
     }
 
-    public static string Date(System.DateOnly value)
+    public static string Date(DateOnly value)
     {
         return value.ToString(DateFormat, CultureInfo.InvariantCulture);
     }
 
-    public static System.DateOnly Date(string value)
+    public static DateOnly Date(string value)
     {
-        return System.DateOnly.ParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None);
+        return DateOnly.ParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None);
     }
 
     /// <summary>
